@@ -37,9 +37,8 @@ namespace Evnefen
         /// </summary>
         /// <typeparam name="TRequest">A general request message type. If not a byte[], it will be serialized using
         /// IEvnefen.Serializer.</typeparam>
-        /// <typeparam name="TReply">A general reply message type. If a non-primitive type, it will be deserialized using
-        /// IEvnefen.Serializer. If a byte[], it will be returned as is. If string, it will be converted it using
-        /// BitConverter.ToString. Other primitive types will be converted using Convert.ChangeType.</typeparam>
+        /// <typeparam name="TReply">A general reply message type. If a byte[], it will be returned as is, otherwise it
+        /// will be deserialized using IEvnefen.Serializer.</typeparam>
         /// <param name="request">Request data.</param>
         /// <param name="timeout">Request timeout.</param>
         /// <returns>Tuple( RequestResult, reply) A tuple of RequestResult (notification of whether the request was sucessfully

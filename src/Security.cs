@@ -31,7 +31,7 @@ namespace Evnefen
         }
 
         public override string ToString()
-            => Encryption == Encryption.none ?
+            => Encryption == Encryption.Plain ?
                 $"{Encryption}" :
                 $"{nameof(CertificateThumbprint)} [{CertificateThumbprint}]" +
                 $", {nameof(CertificateStoreName)} [{CertificateStoreName}]" +
