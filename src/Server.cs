@@ -63,22 +63,31 @@ namespace Evnefen
         }
 
         /// <summary>
-        /// A client id that connects again replaces its older session, which is killed for good.
+        /// A client id that connects again replaces its older session, which is killed for good
+        /// and reported as disconnected.
         /// </summary>
         private void SessionStarting(string clientId, ISession session)
         {
             Session older = null;
             sessions.AddOrUpdate(clientId, (Session)session, (id, old) => { older = old; return (Session)session; });
-            older?.Kill("The client connected again in another session.", permanently: true);
+            if (older != null)
+            {
+                older.Kill("The client connected again in another session.", permanently: true);
+                Lost(clientId);
+            }
+
             logger.Info($"Server at [{address}] accepted client [{clientId}].");
             clientConnected?.Invoke(clientId);
         }
 
         internal override void SessionEnding(string clientId, ISession session)
         {
-            if (!((ICollection<KeyValuePair<string, Session>>)sessions).Remove(new KeyValuePair<string, Session>(clientId, (Session)session)))
-                return;
+            if (((ICollection<KeyValuePair<string, Session>>)sessions).Remove(new KeyValuePair<string, Session>(clientId, (Session)session)))
+                Lost(clientId);
+        }
 
+        private void Lost(string clientId)
+        {
             logger.Info($"Server at [{address}] lost client [{clientId}].");
             clientDisconnected?.Invoke(clientId);
         }
