@@ -22,6 +22,7 @@ namespace Evnefen
         /// </summary>
         private readonly object socketLock = new object();
         private IThreadSafeSocket socket;
+        private bool stopped;
 
         public ICollection<string> Clients => sessions.Keys;
 
@@ -43,6 +44,7 @@ namespace Evnefen
                 try
                 {
                     socket = container.SocketFactory.CreateServerSocket(address, Settings.LocalPeerName, CreateSession);
+                    stopped = false;
                 }
                 catch (Exception e)
                 {
@@ -56,20 +58,38 @@ namespace Evnefen
             return true;
         }
 
+        /// <summary>
+        /// A stopping server ends a new session at once, so its client is refused.
+        /// </summary>
         private IReceiver CreateSession(byte[] socketId)
         {
             lock (socketLock)
-                return new ServerSession(socketId, Settings, SessionStarting, Receive, SessionEnding, socket, sessionLifeTime);
+            {
+                var session = new ServerSession(socketId, Settings, SessionStarting, Receive, SessionEnding, socket, sessionLifeTime);
+                if (stopped)
+                    session.Quit("Server stopped.");
+                return session;
+            }
         }
 
         /// <summary>
         /// A client id that connects again replaces its older session, which is killed for good
-        /// and reported as disconnected.
+        /// and reported as disconnected. A session that starts while the server stops is ended.
         /// </summary>
         private void SessionStarting(string clientId, ISession session)
         {
             Session older = null;
-            sessions.AddOrUpdate(clientId, (Session)session, (id, old) => { older = old; return (Session)session; });
+            bool refused;
+            lock (socketLock)
+                if (!(refused = stopped))
+                    sessions.AddOrUpdate(clientId, (Session)session, (id, old) => { older = old; return (Session)session; });
+
+            if (refused)
+            {
+                ((Session)session).Quit("Server stopped.");
+                return;
+            }
+
             if (older != null)
             {
                 older.Kill("The client connected again in another session.", permanently: true);
@@ -104,6 +124,8 @@ namespace Evnefen
         public void Stop()
         {
             container.Disposing -= Stop;
+            lock (socketLock)
+                stopped = true;
 
             foreach (var session in sessions.Values)
                 session.Quit("Server stopped.");
