@@ -3,7 +3,6 @@ using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.Linq;
-using System.Reflection;
 using System.Threading;
 using System.Threading.Tasks;
 using Xunit;
@@ -26,15 +25,6 @@ namespace Evnefen.Tests
 
         private IClient CreateClient(string name = "client", TimeSpan? heartbeatTimeout = null)
             => evnefen.CreateClient(address, lost.Add, Settings(name), heartbeatTimeout);
-
-        private static T Next<T>(BlockingCollection<T> items)
-        {
-            Assert.True(items.TryTake(out var item, Patience), "Timed out.");
-            return item;
-        }
-
-        private static T Field<T>(object target, Type type, string name)
-            => (T)type.GetField(name, BindingFlags.NonPublic | BindingFlags.Instance).GetValue(target);
 
         [Fact]
         public async Task Connections_AreCounted()

@@ -1,5 +1,7 @@
 using System;
+using System.Collections.Concurrent;
 using System.Net;
+using System.Reflection;
 using System.Net.Sockets;
 using System.Threading.Tasks;
 using Xunit;
@@ -37,6 +39,15 @@ namespace Evnefen.Tests
             Assert.True(await Task.WhenAny(task, Task.Delay(Patience)) == task, "Timed out.");
             return await task;
         }
+
+        protected static T Next<T>(BlockingCollection<T> items)
+        {
+            Assert.True(items.TryTake(out var item, Patience), "Timed out.");
+            return item;
+        }
+
+        protected static T Field<T>(object target, Type type, string name)
+            => (T)type.GetField(name, BindingFlags.NonPublic | BindingFlags.Instance).GetValue(target);
 
         public virtual void Dispose() => evnefen.Dispose();
     }
