@@ -27,6 +27,8 @@ namespace Evnefen.Tests
             Other = Make("other", "/CN=elsewhere.test");
             Client = Make("client", "/CN=Evnefen Test Client");
             Untrusted = Make("untrusted", "/CN=Evnefen Untrusted", "self");
+            // The CA stays trusted, so its key goes as soon as nothing more is signed with it.
+            Directory.Delete(directory, true);
         }
 
         /// <summary>
