@@ -36,7 +36,7 @@ namespace Evnefen.Tests
             Assert.True(await client.Connect());
             client.Disconnect();
             Assert.True(await client.TrySend("any", 1));
-            Assert.Equal(0, disconnected.Count);
+            Assert.Empty(disconnected);
 
             client.Disconnect();
             Assert.Equal("client", Next(disconnected));
