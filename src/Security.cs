@@ -119,7 +119,7 @@ namespace Evnefen
         private static void ValidateCommonName(string subjectName, string host)
         {
             // Case-insensitive: host "server1" matches subject "CN=Server1, O=x".
-            var commonNameRegex = new Regex($@"\bCN={Regex.Escape(host)}\b", RegexOptions.IgnoreCase);
+            var commonNameRegex = new Regex($@"\bCN={Regex.Escape(host)}(?=,|$)", RegexOptions.IgnoreCase);
 
             if (!commonNameRegex.IsMatch(subjectName))
                 throw new SecurityException($"Invalid [{subjectName}] host/IP in certificate's subject name, expected: [{host}].");
@@ -127,7 +127,7 @@ namespace Evnefen
 
         private static void ValidateAlternativeName(string alternativeName, string host)
         {
-            var alternativeNameRegex = new Regex($@"\b[^=]+={Regex.Escape(host)}\b", RegexOptions.IgnoreCase);
+            var alternativeNameRegex = new Regex($@"\b[^=]+={Regex.Escape(host)}(?=,|$)", RegexOptions.IgnoreCase);
 
             if (!alternativeNameRegex.IsMatch(alternativeName))
                 throw new SecurityException($"Invalid [{alternativeName}] host/IP in certificate's subject alternative name, expected: [{host}].");

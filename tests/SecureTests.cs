@@ -18,13 +18,15 @@ namespace Evnefen.Tests
     public class Certificates
     {
         private readonly string directory = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), Path.GetRandomFileName())).FullName;
-        public readonly string Server, Named, Other, Client, Untrusted;
+        public readonly string Server, Named, Other, LongerName, LongerAlternative, Client, Untrusted;
 
         public Certificates()
         {
             Server = Make("server", "/CN=Evnefen Test Server", "DNS:127.0.0.2");
             Named = Make("named", "/CN=127.0.0.2");
             Other = Make("other", "/CN=elsewhere.test");
+            LongerName = Make("longer-name", "/CN=127.0.0.2.elsewhere.test");
+            LongerAlternative = Make("longer-alternative", "/CN=Evnefen Test Longer", "DNS:127.0.0.2.elsewhere.test");
             Client = Make("client", "/CN=Evnefen Test Client");
             Untrusted = Make("untrusted", "/CN=Evnefen Untrusted", "self");
             // The CA stays trusted, so its key goes as soon as nothing more is signed with it.
@@ -136,7 +138,8 @@ namespace Evnefen.Tests
         [Fact]
         public async Task ServerHost_MustBeNamedByItsCertificate()
         {
-            foreach (var (thumbprint, accepted) in new[] { (certificates.Server, true), (certificates.Named, true), (certificates.Other, false) })
+            foreach (var (thumbprint, accepted) in new[] { (certificates.Server, true), (certificates.Named, true), (certificates.Other, false),
+                (certificates.LongerName, false), (certificates.LongerAlternative, false) })
             {
                 var at = FreeAddress("127.0.0.2");
                 StartServer(at, Secure("server", thumbprint));
