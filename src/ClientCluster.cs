@@ -56,21 +56,23 @@ namespace Evnefen
         /// <summary>
         /// lastActiveClient is skipped in the first round and tried again from the second. Example
         /// with 3 clients and lastActiveClient 0: round one tries 1 and 2, round two tries 0, 1, 2.
-        /// With more than one client this only returns once a client connects.
+        /// With more than one client this only returns once a client connects or the cluster's
+        /// connection is dropped.
         /// </summary>
         private async Task<bool> TryConnect(int lastActiveClient)
         {
+            var dropped = disconnecting.Task;
             activeClient = -1;
 
             if (clients.Count == 1)
-                return await TryConnectClient(0).ConfigureAwait(false);
+                return await TryConnectClient(0, dropped).ConfigureAwait(false);
 
-            for (var i = 0;;)
+            for (var i = 0; !dropped.IsCompleted;)
             {
                 if (i == lastActiveClient)
                     lastActiveClient = -1; // try once again if the client has been down
                 else
-                    if (await TryConnectClient(i).ConfigureAwait(false) == true)
+                    if (await TryConnectClient(i, dropped).ConfigureAwait(false) == true)
                         return true;
 
                 logger.Trace($"Could not connect to [{clients[i].ServerAddress}] in time, trying to connect the next client.");
@@ -82,12 +84,21 @@ namespace Evnefen
                 if (i == 0) // called after a full round of failures
                     connectionLost?.Invoke(Connecting);
             }
+
+            return false;
         }
 
-        private async Task<bool> TryConnectClient(int newClient)
+        private async Task<bool> TryConnectClient(int newClient, Task dropped)
         {
             if (await clients[newClient].Connect().ConfigureAwait(false) == false)
                 return false;
+
+            // A member that connects after the cluster's connection was dropped is given back.
+            if (dropped.IsCompleted)
+            {
+                clients[newClient].Disconnect();
+                return false;
+            }
 
             activeClient = newClient;
             Connected();
@@ -106,10 +117,13 @@ namespace Evnefen
             }
 
             lock (connectionLock)
+            {
+                connected = false;
                 if (clients.Count > 1)
                     Connecting = Connecting ?? TryConnect(activeClient); // try to connect other clients
                 else
                     Connecting = reconnecting; // directly reconnect the single client
+            }
 
             connectionLost?.Invoke(Connecting);
         }

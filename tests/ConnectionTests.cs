@@ -151,6 +151,20 @@ namespace Evnefen.Tests
         }
 
         [Fact]
+        public async Task Cluster_StopsTrying_WhenItsConnectTimesOut()
+        {
+            var addresses = new[] { address, FreeAddress() };
+            var cluster = evnefen.CreateClientCluster(addresses, settings: Settings("client", attemptSeconds: 0.3));
+            Assert.False(await cluster.Connect(TimeSpan.FromSeconds(0.5)));
+            await Task.Delay(500);
+
+            StartServer(addresses[0]);
+            StartServer(addresses[1]);
+            Assert.False(connected.TryTake(out _, TimeSpan.FromSeconds(2)));
+            Assert.Null(cluster.ServerName);
+        }
+
+        [Fact]
         public async Task ClusterOfOneAddress_ReconnectsIt()
         {
             var server = StartServer(address);
