@@ -35,14 +35,14 @@ namespace Evnefen
             // the welcome message arrives.
             socket = socketFactory.CreateClientSocket(remotePeer, this, null);
             protocol = new ClientHandshakeProtocol(settings.Security, serverAddress);
-            // The handshake starts as soon as the session is built, so any reply may arrive before
-            // HeartbeatTimeout is assigned below.
-            TrySendMessage(protocol.InitialMessage);
 
             this.HeartbeatTimeout = heartbeatTimeout;
             // Clients ping at half the heartbeat timeout, so one lost ping still leaves a second
             // before the peer gives up; e.g. a 10 s timeout gives a 5 s ping interval.
             this.pingInterval = TimeSpan.FromTicks(HeartbeatTimeout.Ticks/2);
+            // The handshake starts as soon as the session is built, so any reply may arrive before
+            // the constructor returns; the timings above are set first.
+            TrySendMessage(protocol.InitialMessage);
         }
 
         ///<summary>Extract session ID from the handshake and create an appropriate socket.</summary>
@@ -60,10 +60,9 @@ namespace Evnefen
             // after ProcessHandshake has set the encryption handler.
             byte[] sessionId = encryption.Unwrap(settings[sessionIdKey]);
             remoteSocketId = encryption.Unwrap(settings[serverIdentityKey]);
-            // Parsing is not culture-specific here, while the server formats with the invariant
-            // culture; a missing key or unparsable value throws into ProcessHandshake's fatal
-            // error path.
-            LifeTime = TimeSpan.FromSeconds(double.Parse(encryption.Unwrap(settings[sessionLifeTimeKey]).String()));
+            // Parsed with the invariant culture the server formats with; a missing key or
+            // unparsable value throws into ProcessHandshake's fatal error path.
+            LifeTime = TimeSpan.FromSeconds(double.Parse(encryption.Unwrap(settings[sessionLifeTimeKey]).String(), CultureInfo.InvariantCulture));
             
             RemotePeerName = remoteSocketId.String();
             var previousSocket = socket;
@@ -122,6 +121,8 @@ namespace Evnefen
             ping?.Dispose();
             ping = null;
             base.Dispose(message, isError);
+            // A ProcessReady that ran while the session ended may have started a new ping timer.
+            ping?.Dispose();
             if (socket != null) socketFactory.Release(socket);
             socket = null;
         }

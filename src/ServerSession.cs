@@ -89,7 +89,7 @@ namespace Evnefen
                         var sessionInfo = frames.KeyValuePairs();
                         remotePeer = RemotePeerName = sessionInfo["clientId"].String();
                         RemotePeerType = sessionInfo["clientType"].String();
-                        var pingInterval = double.Parse(sessionInfo[pingIntervalKey].String());
+                        var pingInterval = double.Parse(sessionInfo[pingIntervalKey].String(), CultureInfo.InvariantCulture);
                         // The heartbeat timeout is twice the client's ping interval, e.g. pings
                         // every 5 s give a 10 s timeout.
                         HeartbeatTimeout = TimeSpan.FromSeconds(2.0 * (pingInterval));

@@ -249,7 +249,7 @@ namespace Evnefen
                 }
                 reason += " Message from peer: " + goodbye["message"].String();
 
-                var logLevel = (goodbye["error"].Bool()) ? (reason.Contains("Handshake mismatch") ? LogLevel.Info : LogLevel.Error) : LogLevel.Debug;
+                var logLevel = (goodbye["error"].Bool()) ? (reason.IndexOf("handshake mismatch", StringComparison.OrdinalIgnoreCase) >= 0 ? LogLevel.Info : LogLevel.Error) : LogLevel.Debug;
                 logger.Log(logLevel, $"[{logInfo}] {reason}");
             }
             catch (Exception e)

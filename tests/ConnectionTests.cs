@@ -2,6 +2,7 @@ using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Diagnostics;
+using System.Globalization;
 using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
@@ -98,6 +99,27 @@ namespace Evnefen.Tests
             Assert.Equal("client", Next(disconnected));
             Assert.True(await Soon(Next(lost)));
             Assert.Equal("client", Next(connected));
+        }
+
+        [Fact]
+        public async Task SessionSettings_AreRead_UnderACommaDecimalCulture()
+        {
+            var culture = CultureInfo.DefaultThreadCurrentCulture;
+            CultureInfo.DefaultThreadCurrentCulture = new CultureInfo("de-DE");
+            try
+            {
+                var server = StartServer(address, sessionLifeTime: TimeSpan.FromSeconds(1.5));
+                var client = (Client)CreateClient(heartbeatTimeout: TimeSpan.FromSeconds(1));
+                Assert.True(await client.Connect());
+                Next(connected);
+
+                Assert.Equal(TimeSpan.FromSeconds(1.5), client.Session.LifeTime);
+                Assert.Equal(TimeSpan.FromSeconds(1), Field<ConcurrentDictionary<string, Session>>(server, typeof(Server), "sessions")["client"].HeartbeatTimeout);
+            }
+            finally
+            {
+                CultureInfo.DefaultThreadCurrentCulture = culture;
+            }
         }
 
         [Fact]
