@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Security;
 using System.Security.Cryptography;
-using Newtonsoft.Json.Linq;
 
 namespace Evnefen
 {
