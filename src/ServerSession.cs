@@ -91,7 +91,7 @@ namespace Evnefen
                         var pingInterval = double.Parse(sessionInfo[pingIntervalKey].String(), CultureInfo.InvariantCulture);
                         // The heartbeat timeout is twice the client's ping interval, e.g. pings
                         // every 5 s give a 10 s timeout.
-                        HeartbeatTimeout = TimeSpan.FromSeconds(2.0 * (pingInterval));
+                        HeartbeatTimeout = TimeSpan.FromSeconds(2.0 * pingInterval);
                     }
                     catch (Exception e)
                     {

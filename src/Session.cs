@@ -248,7 +248,7 @@ namespace Evnefen
                 }
                 reason += " Message from peer: " + goodbye["message"].String();
 
-                var logLevel = (goodbye["error"].Bool()) ? (reason.IndexOf("handshake mismatch", StringComparison.OrdinalIgnoreCase) >= 0 ? LogLevel.Info : LogLevel.Error) : LogLevel.Debug;
+                var logLevel = goodbye["error"].Bool() ? (reason.IndexOf("handshake mismatch", StringComparison.OrdinalIgnoreCase) >= 0 ? LogLevel.Info : LogLevel.Error) : LogLevel.Debug;
                 logger.Log(logLevel, $"[{logInfo}] {reason}");
             }
             catch (Exception e)
@@ -350,7 +350,7 @@ namespace Evnefen
             
             // Quit runs on a separate task so the timer callback does not block while Dispose
             // waits for the goodbye.
-            connectionLost = new Timer(_ => Task.Run((Action) (() => Quit($"No messages received for {HeartbeatTimeout}, remote peer presumed unavailable."))),
+            connectionLost = new Timer(_ => Task.Run(() => Quit($"No messages received for {HeartbeatTimeout}, remote peer presumed unavailable.")),
                 null, HeartbeatTimeout, Timeout.InfiniteTimeSpan);
 
             // Throws if IsReady is already complete, so callers check it under the IsReady lock

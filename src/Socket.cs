@@ -113,20 +113,16 @@ namespace Evnefen
             int i = isRouterSocket ? 1 : 0;
             if (message.Count <= (i + 1) || message[i].Length != 0)
             {
-                logger.Error($"[{(isRouterSocket && message.Count > 0 ? message[0].String() : address)}] Invalid message received, message dropped. Expected frames:{(isRouterSocket ? "[remoteSocketId]" : "")}[][data]; actual:{message.Select(f => f).FrameString()}.");
+                logger.Error($"[{(isRouterSocket && message.Count > 0 ? message[0].String() : address)}] Invalid message received, message dropped. Expected frames:{(isRouterSocket ? "[remoteSocketId]" : "")}[][data]; actual:{message.FrameString()}.");
                 return;
             }
             var remoteSocketId = isRouterSocket ? message.Pop() : null;
             message.Pop();
 
-            var data = new List<byte[]>(message.Count);
-            foreach(var f in message)
-                data.Add(f);
-
             if (logger.IsTraceEnabled)
-                logger.Trace($"[{id}]<-[{address}({ remoteSocketId?.String() })] Received frames: {data.FrameString()}.");
+                logger.Trace($"[{id}]<-[{address}({ remoteSocketId?.String() })] Received frames: {message.FrameString()}.");
             
-            ProcessMessage(remoteSocketId, data);
+            ProcessMessage(remoteSocketId, message);
         }
 
         /// <summary>
@@ -164,7 +160,7 @@ namespace Evnefen
                 if (logger.IsTraceEnabled)
                 {
                     // Skips the routing and delimiter frames so only the payload is logged.
-                    logger.Trace($"[{id}]->[{address}({remoteSocketId?.String()})] {(result ? "Sent" : "Failed sending")} frames: {message.Skip(isRouterSocket ? 2 : 1).Select(f => f).FrameString()}.");
+                    logger.Trace($"[{id}]->[{address}({remoteSocketId?.String()})] {(result ? "Sent" : "Failed sending")} frames: {message.Skip(isRouterSocket ? 2 : 1).FrameString()}.");
                 }
 
                 return result;
@@ -181,7 +177,7 @@ namespace Evnefen
                 }
             }
 
-            logger.Debug($"[{id}]->[{address}({remoteSocketId?.String()})] Socket is disposed, these frames will not be sent: {message.Skip(isRouterSocket ? 2 : 1).Select(f => f).FrameString()}.");
+            logger.Debug($"[{id}]->[{address}({remoteSocketId?.String()})] Socket is disposed, these frames will not be sent: {message.Skip(isRouterSocket ? 2 : 1).FrameString()}.");
             return Task.FromResult(false);
         }
 
