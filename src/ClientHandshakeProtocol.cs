@@ -200,11 +200,11 @@ namespace Evnefen
 
             // The client's ephemeral key is signed together with the server nonce so the server
             // can tie it to the verified client certificate.
-            var proofOfPossesion = clientHandshake.PrivateKey.SignData(keyExchange.PublicKey.Append(serverHandshake.Nonce), "SHA256");
+            var proofOfPossession = clientHandshake.PrivateKey.SignData(keyExchange.PublicKey.Append(serverHandshake.Nonce), "SHA256");
 
             // Sent in clear, but encryption is already switched on above, so the caller has to
             // decide whether this frame gets wrapped.
-            return new[] {SessionMessages.Bytes(SessionMessage.Response), proofOfPossesion, keyExchange.PublicKey};
+            return new[] {SessionMessages.Bytes(SessionMessage.Response), proofOfPossession, keyExchange.PublicKey};
         }
 
     }

@@ -84,7 +84,7 @@ namespace Evnefen
             var readyMessage = new[]
             {
                 SessionMessages.Bytes(SessionMessage.Ready), "clientId".Bytes(), settings.LocalPeerName,
-                "clientType".Bytes(), settings.LocalPeerType.Bytes(), "pingIntervalInSeconds".Bytes(),
+                "clientType".Bytes(), settings.LocalPeerType.Bytes(), pingIntervalKey.Bytes(),
                 pingInterval.TotalSeconds.ToString(CultureInfo.InvariantCulture).Bytes()
             };
 

@@ -45,15 +45,15 @@ namespace Evnefen
         /// </summary>
         public override byte[] SwitchReceiverSocketId(byte[] oldSocketId)
         {
-            if (!receivers.TryRemove(oldSocketId.String(), out var session))
+            if (!receivers.TryRemove(oldSocketId.String(), out var receiver))
                 logger.Error($"[{address}] No receiver found for socket id [{oldSocketId.String()}].");
             
-            byte[] newFrameId;
+            byte[] newSocketId;
             do
             {
-                newFrameId = Guid.NewGuid().ToString().Bytes();
-            } while (!receivers.TryAdd(newFrameId.String(), session));
-            return newFrameId;
+                newSocketId = Guid.NewGuid().ToString().Bytes();
+            } while (!receivers.TryAdd(newSocketId.String(), receiver));
+            return newSocketId;
         }
 
         /// <summary>
