@@ -18,7 +18,7 @@ namespace Evnefen
         Aes128 = 16,
 
         /// <summary>
-        /// Encrypt each message using 256 bit AES in Galois/Counter mode (GCM). 128 bit key is agreed upon using
+        /// Encrypt each message using 256 bit AES in Galois/Counter mode (GCM). 256 bit key is agreed upon using
         /// Diffie-Hellman protocol, then it is used to encrypt continuously all the following messages.
         /// </summary>
         Aes256 = 32

@@ -4,7 +4,7 @@ using System.Threading.Tasks;
 namespace Evnefen
 {
     /// <summary>
-    /// Represents the server side of a logical connection from a client
+    /// Represents one side of a logical connection between a client and a server.
     /// </summary>
     internal interface ISession : IDisposable
     {
@@ -21,7 +21,7 @@ namespace Evnefen
 
         Task<bool> TrySend(byte[] header, params byte[][] payload);
         /// <summary>
-        /// permanently presumably also tells the client to stop reconnecting.
+        /// permanently also tells the remote peer to stop reconnecting.
         /// </summary>
         void Kill(string reason, bool permanently = false);
     }

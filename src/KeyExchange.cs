@@ -37,7 +37,7 @@ namespace Evnefen
         {
             var secret = keyAgreement.CalculateAgreement(PublicKeyFactory.CreateKey(otherPartyPublicKey)).ToByteArrayUnsigned();
             // A shorter secret is left-padded with zeros. Secret 31 bytes, keyLength 32: offset 1,
-            // copies 31 bytes to key[1..31]. Secret 32 bytes, keyLength 16: offset 16, copies the
+            // copies 31 bytes to key[1..31]. Secret 32 bytes, keyLength 16: offset 0, copies the
             // first 16 bytes.
             var offset = 32 - secret.Length; // secret might be shorter than key length
             var key = new byte[keyLength];

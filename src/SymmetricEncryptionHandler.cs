@@ -5,8 +5,8 @@ using System.Collections.Generic;
 namespace Evnefen
 {
     /// <summary>
-    /// Symmetric key crypto algorithm based in the session key created through the protocol balance.
-    /// Internally because it is the only thing that a client or server needs to communicate afterwards.
+    /// Symmetric key encryption with the session key agreed during the handshake, used for all
+    /// messages that the client and server exchange afterwards.
     /// </summary>
     internal class SymmetricEncryptionHandler : IEncryptionHandler, IDisposable
     {
